@@ -1,4 +1,3 @@
-using Rendario.Applications.Perseus.Base.TypeExtensions;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.DataStructures;
 using Maps.Common.PerseusBase.Settings;
@@ -16,7 +15,6 @@ using BraroTec.ProcessingService.TaskDefinitions.Events;
 using EventArgs = Rendario.Applications.Perseus.Base.Types.EventArgs<bool>;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
-using Maps.Common.Extensions;
 using BraroTec.ProcessingService.Service.DataContracts;
 using BraroTec.ProcessingService.TaskDefinitions.DataStructures;
 using System.Threading;
@@ -727,6 +725,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                         OnTaskGroupRemoved(g);
                     }
                 }
+
+                UpdateTaskCounts();
             }
         }
 
