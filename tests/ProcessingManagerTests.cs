@@ -1,16 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using BraroTec.ProcessingService.Service.DataContracts;
 using BraroTec.ProcessingService.Service.Proxy;
 using BraroTec.ProcessingService.TaskDefinitions;
 using BraroTec.ProcessingService.TaskDefinitions.DataStructures;
+using Maps.Common.Services;
+using Maps.Common.Services.Logging;
 using Maps.Plugins.Interfaces.Services;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.Interfaces.DataStructures;
 using Rendario.Applications.Perseus.Plugin.Services;
+using Stubs.Host;
 using Xunit;
 using ServiceState = BraroTec.ProcessingService.TaskDefinitions.Enums.TaskState;
 
@@ -26,6 +30,31 @@ namespace ProcessingManagerTests
             Assert.True(host.Manager.IsAvailable);
             Assert.Equal("localhost", host.Settings.ServiceAddress);
             Assert.Equal(8733, host.Settings.ServicePort);
+        }
+
+        [Fact]
+        public void Connect_WithANonNumericPortInAppSettings_SaysTheServiceIsUnavailable()
+        {
+            MapsServices.RegisterService<ILoggingService>(new ConsoleLoggingService());
+            string configFile = typeof(ProcessingManager).Assembly.Location + ".config";
+            string config = File.ReadAllText(configFile);
+            File.WriteAllText(configFile, config.Replace("\"8733\"", "\"port\""));
+            try
+            {
+                var projects = new ProjectService();
+                var manager = new ProcessingManager(projects, new LayersManagerService(projects), new ProcessingServiceSettings(), new InfoService(projects));
+                using var changed = new ManualResetEventSlim();
+                manager.AvailabilityChanged += (sender, e) => changed.Set();
+
+                manager.Initialize();
+
+                Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
+                Assert.False(manager.IsAvailable);
+            }
+            finally
+            {
+                File.WriteAllText(configFile, config);
+            }
         }
 
         [Fact]

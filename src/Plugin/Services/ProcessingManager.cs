@@ -52,6 +52,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         private readonly object atomicityLock = new object();
 
         private bool disposed;
+        private EventHandler<LayerEventArgs> layerRemovedHandler;
         #endregion
 
         #region Properties
@@ -102,8 +103,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         #region Public methods
         public void Initialize()
         {
-            // Subscribed with a lambda, so this handler can never be detached.
-            layersManagerService.LayerRemoved += (o, e) => LayersManagerService_LayerRemoved(e.Layer);
+            // The lambda is kept so Dispose can detach it.
+            layersManagerService.LayerRemoved += layerRemovedHandler = (o, e) => LayersManagerService_LayerRemoved(e.Layer);
             InitializeTypes();
             ConnectToService();
         }
@@ -399,7 +400,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             {
                 if (disposing)
                 {
-
+                    layersManagerService.LayerRemoved -= layerRemovedHandler;
                     DisconnectService();
                 }
 
@@ -461,50 +462,58 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         /// </summary>
         private async void ConnectToService()
         {
-            string configurationFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), ConfigurationFileName);
-            string address = processingServiceSettings.ServiceAddress;
-            int portNum = processingServiceSettings.ServicePort;
-
-            // App settings are read only when no address is configured; the port is parsed with
-            // int.Parse, which throws on text that is not a number.
-            if (string.IsNullOrEmpty(processingServiceSettings.ServiceAddress))
-            { 
-                var serviceAddress = GetAppSettings("ProcessingServiceAddress");
-                if (serviceAddress != null && !string.IsNullOrEmpty(serviceAddress))
-                {
-                    address = serviceAddress;
-                }
-                var servicePort = GetAppSettings("ProcessingServicePort");
-                if (servicePort != null && !string.IsNullOrEmpty(servicePort))
-                {
-                    portNum = int.Parse(servicePort);
-                }
-            }
-            // Values found in app settings are written back into the shared settings.
-            processingServiceSettings.ServiceAddress = address;
-            processingServiceSettings.ServicePort = portNum;
-
-            if (File.Exists(configurationFile))
+            try
             {
-                // The client is built on a pool thread, since its construction may block while
-                // connecting.
-                serviceClient = await CreateAndConnecClientAsync(configurationFile, address, portNum);
-                serviceClient.AvailabilityChanged += Client_AvailabilityChanged;
-                serviceClient.TaskStateChanged += Client_TaskStateChanged;
-                serviceClient.TaskProgressChanged += Client_TaskProgressChanged;
+                string configurationFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), ConfigurationFileName);
+                string address = processingServiceSettings.ServiceAddress;
+                int portNum = processingServiceSettings.ServicePort;
+
+                // App settings are read only when no address is configured; the port is parsed with
+                // int.Parse, which throws on text that is not a number.
+                if (string.IsNullOrEmpty(processingServiceSettings.ServiceAddress))
+                { 
+                    var serviceAddress = GetAppSettings("ProcessingServiceAddress");
+                    if (serviceAddress != null && !string.IsNullOrEmpty(serviceAddress))
+                    {
+                        address = serviceAddress;
+                    }
+                    var servicePort = GetAppSettings("ProcessingServicePort");
+                    if (servicePort != null && !string.IsNullOrEmpty(servicePort))
+                    {
+                        portNum = int.Parse(servicePort);
+                    }
+                }
+                // Values found in app settings are written back into the shared settings.
+                processingServiceSettings.ServiceAddress = address;
+                processingServiceSettings.ServicePort = portNum;
+
+                if (File.Exists(configurationFile))
+                {
+                    // The client is built on a pool thread, since its construction may block while
+                    // connecting.
+                    serviceClient = await CreateAndConnecClientAsync(configurationFile, address, portNum);
+                    serviceClient.AvailabilityChanged += Client_AvailabilityChanged;
+                    serviceClient.TaskStateChanged += Client_TaskStateChanged;
+                    serviceClient.TaskProgressChanged += Client_TaskProgressChanged;
+                }
+                else
+                {
+                    Log.Warning("'ProcessingManager.Client.config' ProcessingService configuration file not found.");
+                }
             }
-            else
+            catch (Exception ex)
             {
-                Log.Warning("'ProcessingManager.Client.config' ProcessingService configuration file not found.");
+                // async void: an error thrown here would reach no caller and end the process.
+                Log.Error("ProcessingService client could not be created.", ex);
             }
 
-            // Raised even without a config file, so listeners learn the service is unavailable.
+            // Raised even without a config file or client, so listeners learn the service is unavailable.
             OnAvailabilityChanged();
         }
 
         private void DisconnectService()
         {
-            if (serviceClient != null && serviceClient.IsAvailable())
+            if (serviceClient != null)
             {
                 // Unregistering and disposing run in the background so Dispose does not block;
                 // errors are swallowed because the service may already be gone.
