@@ -491,7 +491,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 {
                     // The client is built on a pool thread, since its construction may block while
                     // connecting.
-                    serviceClient = await CreateAndConnecClientAsync(configurationFile, address, portNum);
+                    serviceClient = await CreateAndConnectClientAsync(configurationFile, address, portNum);
                     serviceClient.AvailabilityChanged += Client_AvailabilityChanged;
                     serviceClient.TaskStateChanged += Client_TaskStateChanged;
                     serviceClient.TaskProgressChanged += Client_TaskProgressChanged;
@@ -541,7 +541,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             }
         }
 
-        private async Task<ProcessingServiceClient> CreateAndConnecClientAsync(string filePath, string address, int port)
+        private async Task<ProcessingServiceClient> CreateAndConnectClientAsync(string filePath, string address, int port)
         {
             return await Task.Run(() => new ProcessingServiceClient(filePath, address, port));
         }
@@ -630,10 +630,10 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
                 // Ids are sorted so tasks are replayed in ascending id order, letting groups and
                 // counts build up in the order the service assigned them.
-                List<int> idsToAbort = serviceClient.GetAllTasksForApplicationId(ApplicationID);
-                idsToAbort.Sort();
+                List<int> taskIds = serviceClient.GetAllTasksForApplicationId(ApplicationID);
+                taskIds.Sort();
                 List<TaskInfo> taskInfos = new List<TaskInfo>();
-                foreach (int taskId in idsToAbort)
+                foreach (int taskId in taskIds)
                 {
                     // Cancellation is only checked between tasks; tasks already processed stay in
                     // the groups, and the catch below logs it as a failed reload.
