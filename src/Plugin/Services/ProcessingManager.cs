@@ -285,11 +285,11 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     // that fetch fails below.
                     SetParent(groupTag, parameters, newTaskId);
 
-                    ProcessingTaskInfo r = null;
+                    ProcessingTaskInfo newTask = null;
                     try
                     {
                         TaskInfo newTaskInfo = serviceClient.GetTaskInfo(newTaskId);
-                        r = TakeCareOf(newTaskInfo);
+                        newTask = TakeCareOf(newTaskInfo);
                     }
                     catch (Exception exc)
                     {
@@ -298,7 +298,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                         Log.Error($"Task {newTaskId} enqueued successfully, but processing of its info failed:" + exc);
                     }
 
-                    result = r;
+                    result = newTask;
                     return true;
                 }
                 catch (Exception ex)
@@ -424,26 +424,26 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         /// </summary>
         private static TagInfo ParseTag(string taskTag)
         {
-            var s = new TagInfo();
+            var tagInfo = new TagInfo();
             var regex = new Regex(@"^(.*?)\=(.*?)({(.*?)})?$");
             try
             {
                 var parts = taskTag.Split(':');
-                foreach (var p in parts)
+                foreach (var part in parts)
                 {
-                    var m = regex.Match(p);
-                    switch (m.Groups[1].Value)
+                    var match = regex.Match(part);
+                    switch (match.Groups[1].Value)
                     {
                         case "PROJECT":
-                            s.ProjectName = m.Groups[2].Value;
-                            s.ProjectGuid = Guid.Parse(m.Groups[4].Value);
+                            tagInfo.ProjectName = match.Groups[2].Value;
+                            tagInfo.ProjectGuid = Guid.Parse(match.Groups[4].Value);
                             break;
                         case "LAYER":
-                            s.LayerName = m.Groups[2].Value;
-                            s.LayerGuid = Guid.Parse(m.Groups[4].Value);
+                            tagInfo.LayerName = match.Groups[2].Value;
+                            tagInfo.LayerGuid = Guid.Parse(match.Groups[4].Value);
                             break;
                         case "ID":
-                            s.Identification = m.Groups[2].Value;
+                            tagInfo.Identification = match.Groups[2].Value;
                             break;
                     }
                 }
@@ -453,7 +453,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 return null;
             }
 
-            return s;
+            return tagInfo;
         }
 
         /// <summary>
@@ -693,24 +693,21 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 if (taskGroup == null)
                 {
                     // create tag group
-                    var g = new ProcessingTaskGroupInfo(groupTag, taskTagInfo);
+                    taskGroup = new ProcessingTaskGroupInfo(groupTag, taskTagInfo);
 
                     // forward events to the world
-                    g.TaskChanged += TaskGroup_OnTaskChanged;
+                    taskGroup.TaskChanged += TaskGroup_OnTaskChanged;
 
                     // save group
-                    taskGroupsByTag[groupTag] = g;
+                    taskGroupsByTag[groupTag] = taskGroup;
 
                     // inform the external world
-                    OnTaskGroupAdded(g);
-
-                    // go ahead
-                    taskGroup = g;
+                    OnTaskGroupAdded(taskGroup);
                 }
 
-                var r = taskGroup.TakeCareOf(taskInfo, taskTagInfo);
+                var task = taskGroup.TakeCareOf(taskInfo, taskTagInfo);
                 UpdateTaskCounts();
-                return r;
+                return task;
             }
         }
 
@@ -720,18 +717,18 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             {
                 // Matching groups are removed while the values are enumerated;
                 // ConcurrentDictionary enumeration allows this without throwing.
-                var tgs = taskGroupsByTag.Values.Where(taskGroup => taskGroup.LayerGuid == layer.Guid);
-                foreach (var taskGroup in tgs)
+                var layerTaskGroups = taskGroupsByTag.Values.Where(taskGroup => taskGroup.LayerGuid == layer.Guid);
+                foreach (var taskGroup in layerTaskGroups)
                 {
                     string groupTag = taskGroup.GroupTag;
 
-                    ProcessingTaskGroupInfo g;
-                    taskGroupsByTag.TryRemove(groupTag, out g);
-                    if (g != null)
+                    ProcessingTaskGroupInfo removedGroup;
+                    taskGroupsByTag.TryRemove(groupTag, out removedGroup);
+                    if (removedGroup != null)
                     {
-                        g.Clear();
-                        g.TaskChanged -= TaskGroup_OnTaskChanged;
-                        OnTaskGroupRemoved(g);
+                        removedGroup.Clear();
+                        removedGroup.TaskChanged -= TaskGroup_OnTaskChanged;
+                        OnTaskGroupRemoved(removedGroup);
                     }
                 }
 
