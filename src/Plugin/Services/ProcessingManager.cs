@@ -379,8 +379,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 return true;
             }
 
-            projectGuid = new Guid();
-            layerGuid = new Guid();
+            projectGuid = Guid.Empty;
+            layerGuid = Guid.Empty;
             return false;
         }
 
